@@ -188,10 +188,7 @@ namespace Rhino.Geometry
             // the start again; each quadrant's parameter is a double knot.
             var points = new ControlPoint[9];
             for (int i = 0; i < 9; i++)
-            {
-                double a = i * Math.PI / 4, r = i % 2 == 0 ? _c.Radius : _c.Radius * Math.Sqrt(2);
-                points[i].Location = _c.Center + r * Math.Cos(a) * _c.Plane.XAxis + r * Math.Sin(a) * _c.Plane.YAxis;
-            }
+                points[i].Location = _c.Center + (i % 2 == 0 ? 1 : Math.Sqrt(2)) * (PointAt(i * Math.PI / 4) - _c.Center);
             return new NurbsCurve { Points = points, Knots = Enumerable.Range(0, 10).Select(i => i / 2 * Math.PI / 2).ToArray() };
         }
     }
