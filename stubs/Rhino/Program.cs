@@ -36,7 +36,7 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "exit")
         else if (words[0] == "select")
         {
             for (int i = 0; i < doc.Objects.Count; i++)
-                doc.Objects[i].IsSelected = words[1] == "all" || (words[1] != "none" && n.Contains(i + 1));
+                doc.Objects[i].IsSelected = words.ElementAtOrDefault(1) == "all" || n.Contains(i + 1);
             RhinoApp.WriteLine($"{doc.Objects.Count(o => o.IsSelected)} selected");
         }
         else if (words[0] == "esc" || words[0] == "space")
