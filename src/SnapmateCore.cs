@@ -55,6 +55,10 @@ namespace Snapmate
             {
                 var ci = curves[i];
 
+                // Center: a circle's centre lies off the curve, so it is tested before the on-curve check.
+                if (ci.TryGetCircle(out var circle) && circle.Center.DistanceTo(pt) <= tol)
+                    results.Add("Center");
+
                 // Closest point on curve
                 if (ci.ClosestPoint(pt, out double t))
                 {
@@ -80,15 +84,11 @@ namespace Snapmate
                         if (mid.DistanceTo(cp) <= tol)
                             results.Add("Mid");
 
-                        // Center / Quad: if curve is a circle, check center and quadrant points
-                        if (ci.TryGetCircle(out var circle))
+                        // Quad: if curve is a circle, check quadrant points
+                        if (ci.TryGetCircle(out circle))
                         {
-                            var center = circle.Center;
                             // The centre and quadrant tests use pt itself, unlike End and Mid,
                             // which use cp.
-                            if (center.DistanceTo(pt) <= tol)
-                                results.Add("Center");
-
                             // quadrant points
                             var q1 = circle.Center + circle.Radius * circle.Plane.XAxis;
                             var q2 = circle.Center - circle.Radius * circle.Plane.XAxis;
@@ -190,13 +190,16 @@ namespace Snapmate
             // tolerance used elsewhere.
             double tol = Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
 
+            // A circle's centre lies off the curve, so Center is tested before the on-curve check.
+            if (c.TryGetCircle(out var circle) && circle.Center.DistanceTo(pt) <= tol) results.Add("Center");
+
             if (c.ClosestPoint(pt, out double t))
             {
                 var cp = c.PointAt(t);
                 if (cp.DistanceTo(pt) <= tol)
                 {
-                    // Every other label requires the point to be within tol of this curve first.
-                    // An empty result therefore means "not on this curve".
+                    // Every label but Center requires the point to be within tol of this curve first.
+                    // An empty result therefore means "not on this curve and not at its centre".
                     results.Add("OnCurve");
 
                     // End / Mid
@@ -211,11 +214,10 @@ namespace Snapmate
                     if (mid.DistanceTo(cp) <= tol)
                         results.Add("Mid");
 
-                    // If the curve is a circle, check center and quad
-                    if (c.TryGetCircle(out var circle))
+                    // If the curve is a circle, check quad
+                    if (c.TryGetCircle(out circle))
                     {
                         var center = circle.Center;
-                        if (center.DistanceTo(pt) <= tol) results.Add("Center");
                         foreach (var q in new[]{center + circle.Radius * circle.Plane.XAxis, center - circle.Radius * circle.Plane.XAxis, center + circle.Radius * circle.Plane.YAxis, center - circle.Radius * circle.Plane.YAxis})
                         {
                             if (q.DistanceTo(pt) <= tol) results.Add("Quad");

@@ -25,7 +25,7 @@ namespace Snapmate.Tests
         [Theory]
         [InlineData(10, 0, true, "End Knot OnCurve")]
         [InlineData(20, 5, false, "Knot OnCurve Quad")]
-        [InlineData(20, 0, false, "")]
+        [InlineData(20, 0, false, "Center")]
         [InlineData(3, 0, false, "OnCurve Point")]
         [InlineData(7, 0, false, "Near OnCurve")]
         [InlineData(5, 0.0005, false, "Mid OnCurve Perp")]

@@ -41,6 +41,14 @@ namespace Snapmate.Tests
             Assert.Contains(Green + "(5,0,0)", output);
             Assert.Contains(Red + "(10,0,0)", output);
             Assert.Contains("Analyzed 11 candidate points: 1 connected, 1 open.", output);
+            Host.PressKey(27);
+
+            RhinoDoc.ActiveDoc = new RhinoDoc();
+            RhinoDoc.ActiveDoc.Objects.Add(Circle(0, 0, 5)).IsSelected = true;
+            RhinoDoc.ActiveDoc.Objects.Add(Line(0, 0, 0, 2)).IsSelected = true;
+            output = RunSnapmate();
+            Assert.Contains(Green + "(0,0,0)", output);
+            Assert.Contains(Red + "(0,2,0)", output);
         }
 
         [Theory]
