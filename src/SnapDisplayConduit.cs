@@ -76,8 +76,9 @@ namespace Snapmate
                 // place at top-left inset
                 var pos = new Rhino.Geometry.Point2d(10, 10);
                 // Position is in screen pixels, so the panel stays at the top-left however the
-                // view is zoomed.
-                e.Display.Draw2dText(StatusText, statusColor, pos, true);
+                // view is zoomed. Not middle-justified, so the text starts at pos instead of being
+                // centred on it.
+                e.Display.Draw2dText(StatusText, statusColor, pos, false);
             }
 
             // Draw green (connected) candidates as small round circles

@@ -65,7 +65,7 @@ namespace Rhino.Display
         public void DrawPoints(IEnumerable<Point3d> points, PointStyle style, int size, Color color) =>
             Print("points", color, $"{style} size {size}: " + string.Join(" ", points.Select(p => $"({p})")));
         public void Draw2dText(string text, Color color, Point2d screenPoint, bool middleJustified) =>
-            Print("text", color, $"\"{text}\" at ({Point3d.Format(screenPoint.X)},{Point3d.Format(screenPoint.Y)})");
+            Print("text", color, $"\"{text}\" {(middleJustified ? "centred on" : "at")} ({Point3d.Format(screenPoint.X)},{Point3d.Format(screenPoint.Y)})");
         public void DrawCircle(Circle circle, Color color) =>
             Print("circle", color, $"centre ({circle.Center}) radius {Point3d.Format(circle.Radius)}");
         public void DrawLine(Point3d from, Point3d to, Color color) => Print("line", color, $"({from}) to ({to})");
