@@ -139,11 +139,11 @@ namespace Snapmate
             }
 
             // Build list of all document curve objects to check for intersections
-            var docCurves = new List<Curve>();
+            var docCurves = new List<CurveInfo>();
             foreach (var ro in doc.Objects.GetObjectList(ObjectType.Curve))
             {
                 var c = ro.Geometry as Curve;
-                if (c != null) docCurves.Add(c);
+                if (c != null) docCurves.Add(new CurveInfo { Curve = c, Id = ro.Id });
             }
 
             // Intersections between selected curves and all document curves.
@@ -152,10 +152,11 @@ namespace Snapmate
                 var a = selCurves[i].Curve;
                 for (int j = 0; j < docCurves.Count; j++)
                 {
-                    var b = docCurves[j];
+                    var b = docCurves[j].Curve;
 
-                    // Skip identical object pairs
-                    if (a == b) continue;
+                    // Skip identical object pairs, by id too, since one object may hand out its
+                    // geometry as different instances.
+                    if (a == b || selCurves[i].Id == docCurves[j].Id) continue;
 
                     var ev = Intersection.CurveCurve(a, b, tol, tol);
                     if (ev == null) continue;
