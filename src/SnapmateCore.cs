@@ -56,7 +56,8 @@ namespace Snapmate
                 var ci = curves[i];
 
                 // Center: a circle's centre lies off the curve, so it is tested before the on-curve check.
-                if (ci.TryGetCircle(out var circle) && circle.Center.DistanceTo(pt) <= tol)
+                bool isCircle = ci.TryGetCircle(out var circle);
+                if (isCircle && circle.Center.DistanceTo(pt) <= tol)
                     results.Add("Center");
 
                 // Closest point on curve
@@ -85,7 +86,7 @@ namespace Snapmate
                             results.Add("Mid");
 
                         // Quad: if curve is a circle, check quadrant points
-                        if (ci.TryGetCircle(out circle))
+                        if (isCircle)
                         {
                             // The centre and quadrant tests use pt itself, unlike End and Mid,
                             // which use cp.
@@ -191,7 +192,8 @@ namespace Snapmate
             double tol = Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
 
             // A circle's centre lies off the curve, so Center is tested before the on-curve check.
-            if (c.TryGetCircle(out var circle) && circle.Center.DistanceTo(pt) <= tol) results.Add("Center");
+            bool isCircle = c.TryGetCircle(out var circle);
+            if (isCircle && circle.Center.DistanceTo(pt) <= tol) results.Add("Center");
 
             if (c.ClosestPoint(pt, out double t))
             {
@@ -215,7 +217,7 @@ namespace Snapmate
                         results.Add("Mid");
 
                     // If the curve is a circle, check quad
-                    if (c.TryGetCircle(out circle))
+                    if (isCircle)
                     {
                         var center = circle.Center;
                         foreach (var q in new[]{center + circle.Radius * circle.Plane.XAxis, center - circle.Radius * circle.Plane.XAxis, center + circle.Radius * circle.Plane.YAxis, center - circle.Radius * circle.Plane.YAxis})
