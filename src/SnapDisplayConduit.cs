@@ -72,9 +72,9 @@ namespace Snapmate
             // Draw a small status panel in the viewport (2D screen space coordinates)
             if (!string.IsNullOrEmpty(StatusText))
             {
-                var statusColor = System.Drawing.Color.FromArgb(230, System.Drawing.Color.Yellow);
+                var statusColor = Color.FromArgb(230, Color.Yellow);
                 // place at top-left inset
-                var pos = new Rhino.Geometry.Point2d(10, 10);
+                var pos = new Point2d(10, 10);
                 // Position is in screen pixels, so the panel stays at the top-left however the
                 // view is zoomed. Not middle-justified, so the text starts at pos instead of being
                 // centred on it.
@@ -86,41 +86,41 @@ namespace Snapmate
             {
                 // Circles lie in a plane through the point with the cplane's normal, so they sit
                 // parallel to the crosses.
-                var planeForCircle = new Rhino.Geometry.Plane(p, cplane.ZAxis);
+                var planeForCircle = new Plane(p, cplane.ZAxis);
                 // draw multiple concentric circles to appear as a small filled circle
                 for (double r = sizeWorld * 0.9; r > 0.05; r -= r * 0.25)
                 {
-                    var circ = new Rhino.Geometry.Circle(planeForCircle, r);
+                    var circ = new Circle(planeForCircle, r);
                     // Each pass shrinks r by a quarter, down to just above 0.05. With sizeWorld
                     // 0.5, r runs 0.45, 0.34, 0.25, 0.19, 0.14, 0.11, 0.08, 0.06, giving 8 rings.
                     // Larger markers get more rings.
-                    e.Display.DrawCircle(circ, System.Drawing.Color.Lime);
+                    e.Display.DrawCircle(circ, Color.Lime);
                 }
                 // also draw a plus cross in the construction plane for clarity
                 var px = p - xAxis * sizeWorld;
                 var pxp = p + xAxis * sizeWorld;
                 var py = p - yAxis * sizeWorld;
                 var pyp = p + yAxis * sizeWorld;
-                e.Display.DrawLine(px, pxp, System.Drawing.Color.Lime);
-                e.Display.DrawLine(py, pyp, System.Drawing.Color.Lime);
+                e.Display.DrawLine(px, pxp, Color.Lime);
+                e.Display.DrawLine(py, pyp, Color.Lime);
             }
 
             // Draw red (open) candidates
             foreach (var p in RedPoints)
             {
-                var planeForCircle = new Rhino.Geometry.Plane(p, cplane.ZAxis);
+                var planeForCircle = new Plane(p, cplane.ZAxis);
                 for (double r = sizeWorld * 0.9; r > 0.05; r -= r * 0.25)
                 {
-                    var circ = new Rhino.Geometry.Circle(planeForCircle, r);
-                    e.Display.DrawCircle(circ, System.Drawing.Color.OrangeRed);
+                    var circ = new Circle(planeForCircle, r);
+                    e.Display.DrawCircle(circ, Color.OrangeRed);
                 }
                 // Same marker shape as the green points; only the colour differs.
                 var px = p - xAxis * sizeWorld;
                 var pxp = p + xAxis * sizeWorld;
                 var py = p - yAxis * sizeWorld;
                 var pyp = p + yAxis * sizeWorld;
-                e.Display.DrawLine(px, pxp, System.Drawing.Color.OrangeRed);
-                e.Display.DrawLine(py, pyp, System.Drawing.Color.OrangeRed);
+                e.Display.DrawLine(px, pxp, Color.OrangeRed);
+                e.Display.DrawLine(py, pyp, Color.OrangeRed);
             }
         }
     }

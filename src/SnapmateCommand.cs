@@ -318,7 +318,7 @@ namespace Snapmate
         class CurveInfo
         {
             public Curve Curve;
-            public System.Guid Id;
+            public Guid Id;
         }
 
         class Candidate

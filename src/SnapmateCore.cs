@@ -13,9 +13,9 @@ namespace Snapmate
         /// Determine snap features for a world point against planar curves and points in the document.
         /// Returns a list of snap names like "End", "OnCurve", "Intersection", "Mid", "Center", "Point", etc.
         /// </summary>
-        public static List<string> DetermineSnaps(RhinoDoc doc, Point3d pt, System.Nullable<System.Guid> excludeId = null)
+        public static List<string> DetermineSnaps(RhinoDoc doc, Point3d pt, Guid? excludeId = null)
         {
-            var results = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var results = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             double tol = doc.ModelAbsoluteTolerance;
 
             // Gather planar curves and point objects from the document.
@@ -183,13 +183,13 @@ namespace Snapmate
         /// </summary>
         public static List<string> DetermineSnaps(Curve c, Point3d pt)
         {
-            var results = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            var results = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Null gives an empty list, which callers read as "no snap".
             if (c == null) return new List<string>();
 
             // Falls back to 0.001 when no document is active, which may differ from the model
             // tolerance used elsewhere.
-            double tol = Rhino.RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
+            double tol = RhinoDoc.ActiveDoc?.ModelAbsoluteTolerance ?? 0.001;
 
             // A circle's centre lies off the curve, so Center is tested before the on-curve check.
             bool isCircle = c.TryGetCircle(out var circle);
