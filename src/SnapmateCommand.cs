@@ -205,17 +205,13 @@ namespace Snapmate
             {
                 // count how many selected curves the candidate snaps to
                 int snapCount = 0;
-                var allSources = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 for (int i = 0; i < selCurves.Count; i++)
                 {
                     // Each selected curve is classified at the cluster's averaged point, not at
                     // the points it was built from.
                     var snaps = SnapMateCore.DetermineSnaps(selCurves[i].Curve, m.Point);
                     if (snaps != null && snaps.Count > 0)
-                    {
                         snapCount++;
-                        foreach (var s in snaps) allSources.Add(s);
-                    }
                 }
 
                     // Within tolerance of two or more selected curves counts as connected. Green
@@ -301,10 +297,9 @@ namespace Snapmate
             }
 
             // Push results to conduit
-            var plugin2 = SnapmatePlugin.Instance;
-            if (plugin2 != null)
+            if (plugin != null)
             {
-                plugin2.ShowConduit(greens, reds);
+                plugin.ShowConduit(greens, reds);
                 RhinoApp.WriteLine($"Analyzed {merged.Count} candidate points: {greens.Count} connected, {reds.Count} open.");
             }
             else
