@@ -48,7 +48,7 @@ namespace Snapmate
             }
 
             // For curve-based checks, examine local closest points.
-            var curveList = new List<Curve>(); // keep track of curves processed for intersections
+            var processedCurves = new List<Curve>(); // keep track of curves processed for intersections
             // Each curve is intersected only with curves already processed, so each pair is tested
             // once. That is n(n-1)/2 intersection calls per query.
             for (int i = 0; i < curves.Count; i++)
@@ -144,9 +144,9 @@ namespace Snapmate
                 }
 
                 // Intersection: compare this curve against previously processed curves
-                for (int j = 0; j < curveList.Count; j++)
+                for (int j = 0; j < processedCurves.Count; j++)
                 {
-                    var cj = curveList[j];
+                    var cj = processedCurves[j];
                     var ecv = Intersection.CurveCurve(ci, cj, tol, tol);
                     if (ecv == null) continue;
                     foreach (var e in ecv)
@@ -160,7 +160,7 @@ namespace Snapmate
                 }
 
                 // record for later intersection checks
-                curveList.Add(ci);
+                processedCurves.Add(ci);
             }
 
             // Add "Near" when OnCurve is the only specific label
