@@ -68,7 +68,7 @@ namespace Snapmate
                     {
                         results.Add("OnCurve");
 
-                        // End, Mid, Center, Quad checks
+                        // End, Mid, Quad checks
                         if (!ci.IsClosed)
                         {
                             // endpoints
